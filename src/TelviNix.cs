@@ -1,14 +1,10 @@
-using Jotunn.Managers;
-using Jotunn.Configs;
 using HarmonyLib;
 using System;
 using System.Reflection;
 using System.Collections.Generic;
 
 using UnityEngine;
-using Jotunn.Entities;
 
-using Jotunn.Extensions;
 
 namespace BravaVan.TelviNix
 {
@@ -437,6 +433,19 @@ namespace BravaVan.TelviNix
                 return;
 
             __result = wind.normalized;
+        }
+    }
+
+    // Gives every ship the hull interactable, landing on the deck point of the ship's ladder, or
+    // null when it has none.
+    [HarmonyPatch(typeof(Ship), "Awake")]
+    internal static class ShipAwakePatch
+    {
+        private static void Postfix(Ship __instance)
+        {
+            Ladder ladder = __instance.GetComponentInChildren<Ladder>();
+            __instance.gameObject.AddComponent<BoardShipHullInteractable>()
+                .Initialize(__instance, ladder != null ? ladder.m_targetPos : null);
         }
     }
 
