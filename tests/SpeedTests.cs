@@ -120,23 +120,16 @@ namespace BravaVan.TelviNix.Tests
         [Fact]
         public void DisabledUnknownOrForeignShipsStayVanilla()
         {
-            Ship unknown = Sailing("Longship", Ship.Speed.Full);
             Ship foreign = Sailing("Karve", Ship.Speed.Full);
             foreign.GetComponent<ZNetView>().m_owner = false;
-            Ship karve = Sailing("Karve", Ship.Speed.Full);
-            ShipSpeedPlugin.Enabled.Value = false;
-            try
+            Ship disabled = Sailing("Karve", Ship.Speed.Full);
+            foreach (Ship ship in new[] { Sailing("Longship", Ship.Speed.Full), foreign, disabled })
             {
-                foreach (Ship ship in new[] { unknown, foreign, karve })
-                {
-                    Program.Step(ship, 101);
-                    Assert.Equal(ship.m_sailForceFactor, Push(ship), 4);
-                }
+                ShipSpeedPlugin.Enabled.Value = ship != disabled;
+                Program.Step(ship, 101);
+                Assert.Equal(ship.m_sailForceFactor, Push(ship), 4);
             }
-            finally
-            {
-                ShipSpeedPlugin.Enabled.Value = true;
-            }
+            ShipSpeedPlugin.Enabled.Value = true;
         }
 
         [Fact]
